@@ -422,8 +422,7 @@ namespace RemoteUpdateLibrary
                     {
                         if(OnProcessError != null)
                         {
-                            // The address is appended after the restart text, not after "0x".
-                            OnProcessError("FAILED to programming block at adres : 0x \r\n PLEASE RESTART THE PROCESS" + NextWriteCounter.ToString("X"));
+                            OnProcessError("FAILED to programming block at adres : 0x" + NextWriteCounter.ToString("X") + " \r\n PLEASE RESTART THE PROCESS");
                         }
                         return false;
                     }

@@ -105,7 +105,7 @@ namespace RemoteUpdateLibrary
             discPack.MacAddress[4] = 0x00;
             discPack.MacAddress[5] = 0x00;
 
-            byte[] bPacket = NiosFwUpdateForm.StructureToByteArray(discPack);
+            byte[] bPacket = StructureHelper.StructureToByteArray(discPack);
 
             // StringToIp gives octets in reverse order; reversing restores network order for
             // binding the local endpoint.
