@@ -199,7 +199,7 @@ namespace RemoteUpdateLibrary
         {
             UInt16 headerSize = 0;
             int zoffset;
-            if (SLine[0] != 'S')
+            if (SLine.Length == 0 || SLine[0] != 'S')
             {
                 return -1;
             }
@@ -302,6 +302,7 @@ namespace RemoteUpdateLibrary
                 }
                 
             }
+            sr.Close();
 
             if (OnProcessUpdate != null)
             {
@@ -322,19 +323,18 @@ namespace RemoteUpdateLibrary
             }
             // we're in erase state
             SetUpdateStatus(NiosUpdateStatus.STATE_ERASE);
-            // Whole sectors covering [MinAddress, MaxAddress). The +1 also erases the sector
-            // holding MaxAddress itself, which can be one more than needed when MaxAddress falls
-            // on a sector boundary. Example: block_size 0x10000, range 0x0 to 0x18000 erases
-            // sectors 0 and 1.
+            // Whole sectors covering [MinAddress, MaxAddress), the end rounded up. Example:
+            // block_size 0x10000, range 0x0 to 0x18000 erases sectors 0 and 1, and 0x0 to 0x10000
+            // sector 0 alone.
             int StartSectAddr = (int)(MinAddress / fInfo.block_size);
-            int EndSectAddr = (int)(MaxAddress / fInfo.block_size) + 1;
+            int EndSectAddr = (int)((MaxAddress + fInfo.block_size - 1) / fInfo.block_size);
             for (int Addr = StartSectAddr; Addr < EndSectAddr; Addr++)
             {
                 EraseFlashSector((UInt32)Addr * fInfo.block_size);
 
                 if (OnUpdatePercentage != null)
                 {
-                    OnUpdatePercentage(((double)Addr / (double)EndSectAddr) * 100);
+                    OnUpdatePercentage(((double)(Addr - StartSectAddr) / (double)(EndSectAddr - StartSectAddr)) * 100);
                 }
             }
 
@@ -434,16 +434,27 @@ namespace RemoteUpdateLibrary
                     
                 }
 
-                // Flushes the last buffer, which the loop never writes. This write's result is not
-                // checked for failure.
+                // Flushes the last buffer, which the loop never writes.
                 byte[] FlashData2;
 
                 FlashData2 = NextWriteBuff.ToArray();
-                WriteFlash((UInt32)NextWriteCounter, (UInt16)FlashData2.Length, FlashData2);
+                if (!WriteFlash((UInt32)NextWriteCounter, (UInt16)FlashData2.Length, FlashData2))
+                {
+                    if (OnProcessError != null)
+                    {
+                        OnProcessError("FAILED to programming block at adres : 0x" + NextWriteCounter.ToString("X") + " \r\n PLEASE RESTART THE PROCESS");
+                    }
+                    return false;
+                }
                 NextWriteBuff.Clear();
             }
-            catch (Exception )
+            catch (Exception ex)
             {
+                if (OnProcessError != null)
+                {
+                    OnProcessError("FAILED to programming block at adres : 0x" + NextWriteCounter.ToString("X") + " \r\n " + ex.Message);
+                }
+                return false;
             }
 
 
@@ -553,7 +564,7 @@ namespace RemoteUpdateLibrary
                 stream.Write(TotalData, 0, TotalData.Length);
                 // wait for reply
                  byte[] response = new byte[1024];
-                stream.Read(response, 0, response.Length);
+                ReadReply(stream, response);
                 return response;
             }
             return null;
@@ -587,10 +598,28 @@ namespace RemoteUpdateLibrary
                 byte[] response = new byte[1024];
                 byte[] sendPacket = StructureToByteArray(new UpdatePacketHeader { ReportCode = command, ReportLength = 0, MagicWord = UPDATE_MAGIC_WORD });
                 stream.Write(sendPacket, 0, sendPacket.Length);
-                stream.Read(response, 0, response.Length);
+                ReadReply(stream, response);
                 return ParseReturnedData(response);
             }
             return null;
+        }
+        /// <summary>
+        /// A reply may arrive in pieces, so reads go on until the header and the payload length it
+        /// names are in, or the buffer is full. A connection closed before that throws.
+        /// </summary>
+        private static void ReadReply(NetworkStream stream, byte[] response)
+        {
+            int HeaderLen = Marshal.SizeOf(typeof(UpdatePacketHeader));
+            int count = 0;
+            while (count < HeaderLen || count < Math.Min(response.Length, HeaderLen + BitConverter.ToUInt16(response, 1)))
+            {
+                int read = stream.Read(response, count, response.Length - count);
+                if (read == 0)
+                {
+                    throw new IOException("The device closed the connection");
+                }
+                count += read;
+            }
         }
         /// <summary>
         /// The input must hold at least the 5 header bytes, or ByteArrayToStructure throws.
@@ -628,9 +657,15 @@ namespace RemoteUpdateLibrary
         {
             int len = Marshal.SizeOf(obj);
             IntPtr i = Marshal.AllocHGlobal(len);
-            Marshal.Copy(bytearray, 0, i, len);
-            obj = Marshal.PtrToStructure(i, obj.GetType());
-            Marshal.FreeHGlobal(i);
+            try
+            {
+                Marshal.Copy(bytearray, 0, i, len);
+                obj = Marshal.PtrToStructure(i, obj.GetType());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(i);
+            }
         }
 
         public void ReconfigFpga()

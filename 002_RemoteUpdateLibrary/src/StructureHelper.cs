@@ -26,9 +26,15 @@ namespace RemoteUpdateLibrary
         {
             int len = Marshal.SizeOf(obj);
             IntPtr i = Marshal.AllocHGlobal(len);
-            Marshal.Copy(bytearray, 0, i, len);
-            obj = Marshal.PtrToStructure(i, obj.GetType());
-            Marshal.FreeHGlobal(i);
+            try
+            {
+                Marshal.Copy(bytearray, 0, i, len);
+                obj = Marshal.PtrToStructure(i, obj.GetType());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(i);
+            }
         }
     }
 }

@@ -189,8 +189,8 @@ namespace NiosDeviceStub
         }
 
         /// <summary>
-        /// Header and data go out in one write, since the updater reads each reply with one read.
-        /// The low byte of MagicWord carries the status, 0 for success.
+        /// Header and data go out in one write. The low byte of MagicWord carries the status, 0 for
+        /// success.
         /// </summary>
         static void Reply(NetworkStream stream, byte command, byte status, byte[] data)
         {

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using RemoteUpdateLibrary;
 using Xunit;
 
@@ -82,6 +86,14 @@ namespace RemoteUpdateTests
             Assert.Equal(s1.Concat(Enumerable.Repeat((byte)0xFF, 16)), update.ReadFlash(0x0100, 32));
             Assert.Equal(s2, update.ReadFlash(0x010200, 16));
             Assert.Equal(s3, update.ReadFlash(0x020300, 16));
+
+            // An image that ends on a sector boundary leaves the next sector as it was.
+            byte[] next = DeviceStub.Bytes(16, 9);
+            File.WriteAllText(file, DeviceStub.SRecord(3, 0x40000, next));
+            Assert.True(update.StartUpdate());
+            File.WriteAllText(file, DeviceStub.SRecord(3, 0x3FFF0, DeviceStub.Bytes(16, 10)));
+            Assert.True(update.StartUpdate());
+            Assert.Equal(next, update.ReadFlash(0x40000, 16));
             update.Close();
         }
 
@@ -96,9 +108,57 @@ namespace RemoteUpdateTests
             update.OnProcessError += text => error = text;
             Assert.False(update.StartUpdate());
             Assert.StartsWith("FAILED to programming block at adres : 0x200000 ", error);
+
+            // The last block fails.
+            File.WriteAllText(file, DeviceStub.SRecord(3, 0x200000, DeviceStub.Bytes(16, 7)));
+            error = null;
+            Assert.False(update.StartUpdate());
+            Assert.StartsWith("FAILED to programming block at adres : 0x200000 ", error);
+            update.Close();
+
+            // The flash info arrives in two pieces, and the connection drops at the first write.
+            update = new NiosFwUpdate(file, "127.0.0.1", DroppingBoard());
+            error = null;
+            update.OnProcessError += text => error = text;
+            Assert.False(update.StartUpdate());
+            Assert.StartsWith("FAILED to programming block at adres : 0x200000 ", error);
             update.Close();
 
             Assert.Throws<FileNotFoundException>(() => new NiosFwUpdate(file + ".missing", "127.0.0.1", 9450).StartUpdate());
+        }
+
+        /// <summary>
+        /// A board on a free local port that sends its flash info reply in two pieces, answers
+        /// erases, and drops the connection at the first write.
+        /// </summary>
+        static int DroppingBoard()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    byte[] request = new byte[5 + 256];
+                    while (stream.Read(request, 0, 5) == 5 && request[0] != NiosFwUpdate.NiosCommandCodes.PCK_ID_WRITE_FLASH)
+                    {
+                        if (request[1] > 0)
+                            stream.Read(request, 5, request[1]);
+                        if (request[0] == NiosFwUpdate.NiosCommandCodes.PCK_ID_GET_FLASH_INFO)
+                        {
+                            byte[] info = StructureHelper.StructureToByteArray(new NiosFwUpdate.NiosFlashInfo { region_size = 0x400000, number_of_blocks = 64, block_size = 0x10000, page_size = 256 });
+                            stream.Write(new byte[] { request[0], (byte)info.Length, 0, 0, 0 }, 0, 5);
+                            Thread.Sleep(200);
+                            stream.Write(info, 0, info.Length);
+                        }
+                        else if (request[0] == NiosFwUpdate.NiosCommandCodes.PCK_ID_ERASE_FLASH_SECTOR)
+                            stream.Write(new byte[] { request[0], 0, 0, 0, 0 }, 0, 5);
+                    }
+                }
+                listener.Stop();
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
     }
 }
