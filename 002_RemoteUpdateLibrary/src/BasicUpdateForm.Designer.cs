@@ -45,6 +45,7 @@ namespace RemoteUpdateLibrary
             // bgWorker_programing
             // 
             this.bgWorker_programing.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bgWorker_programing_DoWork);
+            this.bgWorker_programing.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bgWorker_programing_RunWorkerCompleted);
             // 
             // lb_Action
             // 

@@ -143,18 +143,35 @@ namespace RemoteUpdateLibrary
             ups.OnProcessBlock += new NiosFwUpdate.UpdateMessage(NiosUpdate_OnProcessBlock);
             ups.OnUpdatePercentage += new NiosFwUpdate.UpdatePercentage(NiosUpdate_OnUpdatePercentage);
 
-            ups.SelectEPCS(this.SelectedEPCS);
+            try
+            {
+                ups.SelectEPCS(this.SelectedEPCS);
 
-            // Each call blocks this worker thread until it returns, so reconfiguration and Close
-            // always follow the update in this order.
-            ups.StartUpdate();
-            ups.ReconfigFpga();
-            ups.Close();
+                // Each call blocks this worker thread until it returns, so reconfiguration and Close
+                // always follow the update in this order.
+                ups.StartUpdate();
+                ups.ReconfigFpga();
+            }
+            finally
+            {
+                ups.Close();
+            }
             if (OnProcessUpdate != null)
             {
                 OnProcessUpdate("closing update");
             }
         }//BgWorker
+
+        /// <summary>
+        /// Runs on the UI thread when DoWork ends; an exception it threw is shown as an error.
+        /// </summary>
+        private void bgWorker_programing_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                NiosUpdate_OnProcessError(e.Error.Message);
+            }
+        }
 
 
 

@@ -69,11 +69,13 @@ namespace RemoteUpdateLibrary
 
             try
             {
-                // If the port is taken, client stays null and the worker gets a null client.
                 client = new UdpClient(nRecvPort);
             }
             catch (System.Net.Sockets.SocketException)
             {
+                // The port is taken: any free port will do, since the discover packet names it.
+                client = new UdpClient(0);
+                nRecvPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
             }
             
             backgroundWorker.DoWork += new DoWorkEventHandler(backgroundWorker_DoWork);
@@ -121,6 +123,7 @@ namespace RemoteUpdateLibrary
 
             IPEndPoint endPoint = new IPEndPoint(IPAddress.Broadcast, nPort);
             bClient.Send(bPacket, bPacket.Length, endPoint);
+            bClient.Close();
         }
 
         void backgroundWorker_DoWork(object sender, DoWorkEventArgs ea)
@@ -134,10 +137,11 @@ namespace RemoteUpdateLibrary
                 // life of the process.
                 receiveBytes = client.Receive(ref ip);
 
-                if (OnIPReceived != null)
+                DataEventHandler handler = OnIPReceived;
+                if (handler != null)
                 {
                     // Raised on the worker thread, so form handlers must marshal to the UI thread.
-                    OnIPReceived(receiveBytes);
+                    handler(receiveBytes);
                 }
             }
         }

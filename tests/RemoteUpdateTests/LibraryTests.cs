@@ -1,6 +1,6 @@
 using System;
 using System.Net;
-using System.Threading.Tasks;
+using System.Runtime.Serialization;
 using RemoteUpdateConsole;
 using RemoteUpdateLibrary;
 using Xunit;
@@ -10,12 +10,12 @@ namespace RemoteUpdateTests
     public class LibraryTests
     {
         /// <summary>
-        /// Made on a pool thread: its never-ending BackgroundWorker would otherwise hold xunit's
-        /// synchronization context, which waits for every operation started in a test.
+        /// StringToIp needs no socket, so the constructor, which would hold one of the receive
+        /// ports that the console test takes, is not run.
         /// </summary>
         static UdpDeviceFind NewDeviceFind()
         {
-            return Task.Run(() => new UdpDeviceFind()).Result;
+            return (UdpDeviceFind)FormatterServices.GetUninitializedObject(typeof(UdpDeviceFind));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using RemoteUpdateLibrary;
 using Xunit;
 
@@ -48,8 +49,17 @@ namespace RemoteUpdateTests
             File.WriteAllText(Path.Combine(folder, "first.srec"), DeviceStub.SRecords(0x1000, first));
             File.WriteAllText(Path.Combine(folder, "second.srec"), DeviceStub.SRecords(0x23000, second));
             WriteConfig(folder, DeviceStub.DeviceID, "first.srec", "second.srec");
+            // Another program holds every receive port the finder picks from.
+            UdpClient[] taken = new UdpClient[30];
+            for (int i = 0; i < taken.Length; i++)
+            {
+                taken[i] = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true };
+                taken[i].Client.Bind(new IPEndPoint(IPAddress.Any, 9351 + i));
+            }
 
             ConsoleTests.RunConsole(folder, "--device 127.0.0.1");
+            foreach (UdpClient other in taken)
+                other.Close();
 
             Assert.Equal(first, device.Image(0, 0x1000, 640));
             Assert.Equal(second, device.Image(1, 0x23000, 640));
@@ -159,6 +169,22 @@ namespace RemoteUpdateTests
                 listener.Stop();
             });
             return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void DialogCanBeClosedAfterAFailedUpdate()
+        {
+            Thread ui = new Thread(() =>
+            {
+                BasicUpdateForm form = new BasicUpdateForm { FileName = Path.Combine(DeviceStub.NewFolder(), "missing.srec"), Connection = "127.0.0.1", Automatic = true };
+                Button close = form.Controls.OfType<Button>().Single();
+                System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+                timer.Tick += (sender, e) => { if (close.Enabled) close.PerformClick(); };
+                form.ShowDialog();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(30000), "Close was never enabled");
         }
     }
 }

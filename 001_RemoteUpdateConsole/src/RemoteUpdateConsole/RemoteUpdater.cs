@@ -89,7 +89,7 @@ public class RemoteUpdater
 
         DeviceConfigFile DevConfigFile = null;
 
-        TextReader reader;
+        TextReader reader = null;
         XmlSerializer xs;
 
         try
@@ -107,6 +107,11 @@ public class RemoteUpdater
         {
             SendUpdateText(logLevel.normal, "Error in device config file. Exiting\n\n");
             return false;
+        }
+        finally
+        {
+            if (reader != null)
+                reader.Close();
         }
 
         if (DevConfigFile.DevConfigs.Count(x => x.nDevID == CurDevice.nDevID) == 0)
@@ -129,6 +134,7 @@ public class RemoteUpdater
             f.UseMagicWord = true;
             f.SelectedEPCS = FlashCounter++;
             f.ShowDialog();
+            f.Dispose();
         }
 
         System.Threading.Thread.Sleep(1000);

@@ -8,7 +8,7 @@ class commandLineOptions
     [Option("my-option",  DefaultValue = 10, HelpText = "This is an option!")]
     public int MyOption { get; set; }
 
-    [Option('v', "verbose", DefaultValue=true, HelpText = "Prints all messages to standard output.")]
+    [Option('v', "verbose", HelpText = "Prints all messages to standard output.")]
     public bool Verbose { get; set; }
 
     [Option("device", DefaultValue = "",Required=true, HelpText="The device ip address to update")]
