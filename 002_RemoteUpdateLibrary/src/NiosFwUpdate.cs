@@ -655,17 +655,7 @@ namespace RemoteUpdateLibrary
         /// </summary>
         public static void ByteArrayToStructure(byte[] bytearray, ref object obj)
         {
-            int len = Marshal.SizeOf(obj);
-            IntPtr i = Marshal.AllocHGlobal(len);
-            try
-            {
-                Marshal.Copy(bytearray, 0, i, len);
-                obj = Marshal.PtrToStructure(i, obj.GetType());
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(i);
-            }
+            StructureHelper.ByteArrayToStructure(bytearray, ref obj);
         }
 
         public void ReconfigFpga()

@@ -3,7 +3,8 @@ using System.Runtime.InteropServices;
 namespace RemoteUpdateLibrary
 {
     /// <summary>
-    /// Stateless marshaling helpers; NiosFwUpdate has identical copies of both methods.
+    /// Stateless marshaling helpers; NiosFwUpdate has an identical copy of StructureToByteArray,
+    /// and its ByteArrayToStructure hands on to this one.
     /// </summary>
     public class StructureHelper
     {
