@@ -20,7 +20,7 @@ namespace RemoteUpdateLibrary
         /// Sent in every request header so the device can tell update packets apart from other
         /// traffic.
         /// </summary>
-        private const UInt16 UPDATE_MAGIC_WORD = unchecked( (UInt16) 0x5AA5);
+        private const UInt16 UPDATE_MAGIC_WORD = 0x5AA5;
         
         /// <summary>
         /// Element-by-element comparison; arrays of different length are never equal. Null arrays
@@ -198,7 +198,7 @@ namespace RemoteUpdateLibrary
         private short CreateStructFromLine(string SLine,ref NiosProgLine ProgData)
         {
             UInt16 headerSize = 0;
-            int zoffset;
+            int addressWidth;
             if (SLine.Length == 0 || SLine[0] != 'S')
             {
                 return -1;
@@ -211,15 +211,15 @@ namespace RemoteUpdateLibrary
                     // Address width in hex characters. headerSize counts the address bytes plus
                     // the checksum byte, which the record's count field includes. Example: S1 with
                     // count 0x13 gives 0x13 - 3 = 16 data bytes.
-                    zoffset = 4;
+                    addressWidth = 4;
                     headerSize = 3;
                     break;
                 case '2':
-                    zoffset = 6;
+                    addressWidth = 6;
                     headerSize = 4;
                     break;
                 case '3':
-                    zoffset = 8;
+                    addressWidth = 8;
                     headerSize = 5;
                     break;
                 default:
@@ -227,20 +227,20 @@ namespace RemoteUpdateLibrary
             }
 
             string Len = SLine.Substring(2, 2);
-            string Addr = SLine.Substring(4, zoffset);
+            string Addr = SLine.Substring(4, addressWidth);
 
             ProgData.DataLength = (byte)(UInt16.Parse(Len, System.Globalization.NumberStyles.AllowHexSpecifier) - headerSize);
             ProgData.Address = UInt64.Parse(Addr, System.Globalization.NumberStyles.AllowHexSpecifier);
 
-            string Data = SLine.Substring(4 + zoffset, ProgData.DataLength * 2);
+            string Data = SLine.Substring(4 + addressWidth, ProgData.DataLength * 2);
             ProgData.Data = StringConvert.StringToByteArray(Data);
 
             // Sums every byte from the count field through the checksum. The last byte taken into
             // ProgData.Checksum is the record's own checksum.
-            byte[] checksum = StringConvert.StringToByteArray(SLine.Substring(2));
+            byte[] recordBytes = StringConvert.StringToByteArray(SLine.Substring(2));
             byte calcChecksum = 0;
 
-            foreach (byte BData in checksum)
+            foreach (byte BData in recordBytes)
             {
                 calcChecksum+=BData;
                 ProgData.Checksum = BData;
@@ -326,15 +326,15 @@ namespace RemoteUpdateLibrary
             // Whole sectors covering [MinAddress, MaxAddress), the end rounded up. Example:
             // block_size 0x10000, range 0x0 to 0x18000 erases sectors 0 and 1, and 0x0 to 0x10000
             // sector 0 alone.
-            int StartSectAddr = (int)(MinAddress / fInfo.block_size);
-            int EndSectAddr = (int)((MaxAddress + fInfo.block_size - 1) / fInfo.block_size);
-            for (int Addr = StartSectAddr; Addr < EndSectAddr; Addr++)
+            int StartSector = (int)(MinAddress / fInfo.block_size);
+            int EndSector = (int)((MaxAddress + fInfo.block_size - 1) / fInfo.block_size);
+            for (int Sector = StartSector; Sector < EndSector; Sector++)
             {
-                EraseFlashSector((UInt32)Addr * fInfo.block_size);
+                EraseFlashSector((UInt32)Sector * fInfo.block_size);
 
                 if (OnUpdatePercentage != null)
                 {
-                    OnUpdatePercentage(((double)(Addr - StartSectAddr) / (double)(EndSectAddr - StartSectAddr)) * 100);
+                    OnUpdatePercentage(((double)(Sector - StartSector) / (EndSector - StartSector)) * 100);
                 }
             }
 
@@ -347,7 +347,7 @@ namespace RemoteUpdateLibrary
             // sector write
             List<byte> NextWriteBuff = new List<byte>();
 
-            Int64 NextWriteCounter = -1;
+            Int64 NextWriteAddress = -1;
 
             if (OnProcessUpdate != null)
             {
@@ -369,21 +369,21 @@ namespace RemoteUpdateLibrary
 
                     if (OnUpdatePercentage != null)
                     {
-                        OnUpdatePercentage(((double)i / (double)(ProgList.Count)) * 100);
+                        OnUpdatePercentage(((double)i / ProgList.Count) * 100);
                     }
 
                     // Records are merged in file order. The buffer grows only while the next
                     // record starts exactly where the buffer ends and the total stays within two
                     // pages. Otherwise the buffer is flushed and a new one started.
-                    if (NextWriteCounter < 0)
+                    if (NextWriteAddress < 0)
                     {
-                        NextWriteCounter = (Int64)(data.Address);
+                        NextWriteAddress = (Int64)(data.Address);
                         NextWriteBuff.AddRange(data.Data);
                         continue;
                     }
                     else
                     {
-                        if ((Int64)(data.Address) == NextWriteCounter + NextWriteBuff.Count
+                        if ((Int64)(data.Address) == NextWriteAddress + NextWriteBuff.Count
                             && NextWriteBuff.Count + data.DataLength <= (fInfo.page_size * 2))
                         {
                             NextWriteBuff.AddRange(data.Data);
@@ -392,57 +392,53 @@ namespace RemoteUpdateLibrary
                         }
                     }
 
-                    byte[] FlashData;
+                    byte[] FlashData = NextWriteBuff.ToArray();
+                    int RetryCounter = 5;
+                    bool WriteOK = false;
 
-                    FlashData = NextWriteBuff.ToArray();
-                    int TestCounter = 5;
-                    bool TestOK = false;
-
-                    // Up to six attempts: TestCounter counts down from 5 to 0 inclusive.
-                    while (TestCounter >= 0)
+                    // Up to six attempts: RetryCounter counts down from 5 to 0 inclusive.
+                    while (RetryCounter >= 0)
                     {
-                        if (WriteFlash((UInt32)NextWriteCounter, (UInt16)FlashData.Length, FlashData))
+                        if (WriteFlash((UInt32)NextWriteAddress, (UInt16)FlashData.Length, FlashData))
                         {
-                            TestCounter = - 1;
-                            TestOK = true;
+                            RetryCounter = - 1;
+                            WriteOK = true;
                         }
                         else
                         {
-                            TestCounter--;
+                            RetryCounter--;
                             if (OnProcessUpdate != null)
                             {
-                                OnProcessUpdate("Error programming block at adres : 0x" + NextWriteCounter.ToString("X"));
+                                OnProcessUpdate("Error programming block at adres : 0x" + NextWriteAddress.ToString("X"));
                             }
 
                         }
                         
                     }
 
-                    if (!TestOK)
+                    if (!WriteOK)
                     {
                         if(OnProcessError != null)
                         {
-                            OnProcessError("FAILED to programming block at adres : 0x" + NextWriteCounter.ToString("X") + " \r\n PLEASE RESTART THE PROCESS");
+                            OnProcessError("FAILED to programming block at adres : 0x" + NextWriteAddress.ToString("X") + " \r\n PLEASE RESTART THE PROCESS");
                         }
                         return false;
                     }
 
                     NextWriteBuff.Clear();
-                    NextWriteCounter = (Int64)(data.Address);
+                    NextWriteAddress = (Int64)(data.Address);
                     NextWriteBuff.AddRange(data.Data);
                    
                     
                 }
 
                 // Flushes the last buffer, which the loop never writes.
-                byte[] FlashData2;
-
-                FlashData2 = NextWriteBuff.ToArray();
-                if (!WriteFlash((UInt32)NextWriteCounter, (UInt16)FlashData2.Length, FlashData2))
+                byte[] LastFlashData = NextWriteBuff.ToArray();
+                if (!WriteFlash((UInt32)NextWriteAddress, (UInt16)LastFlashData.Length, LastFlashData))
                 {
                     if (OnProcessError != null)
                     {
-                        OnProcessError("FAILED to programming block at adres : 0x" + NextWriteCounter.ToString("X") + " \r\n PLEASE RESTART THE PROCESS");
+                        OnProcessError("FAILED to programming block at adres : 0x" + NextWriteAddress.ToString("X") + " \r\n PLEASE RESTART THE PROCESS");
                     }
                     return false;
                 }
@@ -452,7 +448,7 @@ namespace RemoteUpdateLibrary
             {
                 if (OnProcessError != null)
                 {
-                    OnProcessError("FAILED to programming block at adres : 0x" + NextWriteCounter.ToString("X") + " \r\n " + ex.Message);
+                    OnProcessError("FAILED to programming block at adres : 0x" + NextWriteAddress.ToString("X") + " \r\n " + ex.Message);
                 }
                 return false;
             }
@@ -499,13 +495,13 @@ namespace RemoteUpdateLibrary
             }
             // The reply is read to keep requests and replies in step, but its contents are not
             // checked.
-            byte[] ReplyData = SendTCPPacketWithReply(NiosCommandCodes.PCK_ID_ERASE_FLASH_SECTOR,BitConverter.GetBytes(SectorAddress));
+            SendTCPPacketWithReply(NiosCommandCodes.PCK_ID_ERASE_FLASH_SECTOR,BitConverter.GetBytes(SectorAddress));
 
         }
-        public byte[] ReadFlash(UInt32 SectorAddress, UInt16 ReadSize)
+        public byte[] ReadFlash(UInt32 Address, UInt16 ReadSize)
         {
             flash_Read read = new flash_Read();
-            read.Address = SectorAddress;
+            read.Address = Address;
             read.size = ReadSize;
             byte[] ReplyData = SendTCPPacketWithReply(NiosCommandCodes.PCK_ID_READ_FLASH, StructureToByteArray(read));
             if (ReplyData.Length > 0)
@@ -518,24 +514,21 @@ namespace RemoteUpdateLibrary
                 int HeaderLen = Marshal.SizeOf(Header);
                 // The copy is limited to both the length stated in the header and the bytes
                 // actually present after the header.
-                int count = Math.Min((int)len, Math.Max(0, ReplyData.Length - HeaderLen));
+                int count = Math.Min(len, Math.Max(0, ReplyData.Length - HeaderLen));
                 byte[] Data = new byte[count];
                 Array.Copy(ReplyData, HeaderLen, Data, 0, count);
                 return Data;
             }
             return ReplyData;
         }
-        private bool WriteFlash(UInt32 SectorAddress, UInt16 ReadSize, byte[] FlashData)
+        private bool WriteFlash(UInt32 Address, UInt16 WriteSize, byte[] FlashData)
         {
             flash_Read read = new flash_Read();
-            read.Address = SectorAddress;
-            read.size = ReadSize;
-            
-            byte[] Data;
+            read.Address = Address;
+            read.size = WriteSize;
             
             byte[] HeadData = StructureToByteArray(read);
-            int UDsize = HeadData.Length + FlashData.Length;
-            Data = new byte[UDsize];
+            byte[] Data = new byte[HeadData.Length + FlashData.Length];
             HeadData.CopyTo(Data,0);
             FlashData.CopyTo(Data, HeadData.Length);
             byte[] ReplyData = SendTCPPacketWithReply(NiosCommandCodes.PCK_ID_WRITE_FLASH, Data);
@@ -632,7 +625,7 @@ namespace RemoteUpdateLibrary
             Header = (UpdatePacketHeader)rHeader;
             UInt16 len = Header.ReportLength;
             int HeaderLen = Marshal.SizeOf(Header);
-            int count = Math.Min((int)len, Math.Max(0, TCPData.Length - HeaderLen));
+            int count = Math.Min(len, Math.Max(0, TCPData.Length - HeaderLen));
             byte[] Data = new byte[count];
             Array.Copy(TCPData, HeaderLen, Data, 0, count);
             return Data;
