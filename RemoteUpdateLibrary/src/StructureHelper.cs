@@ -25,16 +25,16 @@ namespace RemoteUpdateLibrary
         /// </summary>
         public static void ByteArrayToStructure(byte[] bytearray, ref object obj)
         {
-            int len = Marshal.SizeOf(obj);
-            IntPtr i = Marshal.AllocHGlobal(len);
+            int length = Marshal.SizeOf(obj);
+            IntPtr pointer = Marshal.AllocHGlobal(length);
             try
             {
-                Marshal.Copy(bytearray, 0, i, len);
-                obj = Marshal.PtrToStructure(i, obj.GetType());
+                Marshal.Copy(bytearray, 0, pointer, length);
+                obj = Marshal.PtrToStructure(pointer, obj.GetType());
             }
             finally
             {
-                Marshal.FreeHGlobal(i);
+                Marshal.FreeHGlobal(pointer);
             }
         }
     }

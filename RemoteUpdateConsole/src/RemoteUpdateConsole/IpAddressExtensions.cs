@@ -29,12 +29,12 @@ public static class IPAddressExtensions
         if (ipAdressBytes.Length != subnetMaskBytes.Length)
             throw new System.ArgumentException("Lengths of IP address and subnet mask do not match.");
 
-        byte[] broadcastAddress = new byte[ipAdressBytes.Length];
-        for (int i = 0; i < broadcastAddress.Length; i++)
+        byte[] networkAddress = new byte[ipAdressBytes.Length];
+        for (int i = 0; i < networkAddress.Length; i++)
         {
-            broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+            networkAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
         }
-        return new IPAddress(broadcastAddress);
+        return new IPAddress(networkAddress);
     }
 
     public static bool IsInSameSubnet(this IPAddress address2, IPAddress address, IPAddress subnetMask)
