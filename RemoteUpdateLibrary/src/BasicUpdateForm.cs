@@ -40,25 +40,25 @@ namespace RemoteUpdateLibrary
         {
             InitializeComponent();
             UseMagicWord = true;
-            this.OnProcessUpdate += new UpdateMessage(NiosFwUpdateForm_OnProcessUpdate);
+            this.OnProcessUpdate += new UpdateMessage(BasicUpdateForm_OnProcessUpdate);
         }
 
         /// <summary>
         /// Displays a process update message
         /// </summary>
         /// <param name="TextMessage"></param>
-        void NiosFwUpdateForm_OnProcessUpdate(String TextMessage)
+        void BasicUpdateForm_OnProcessUpdate(String TextMessage)
         {
             if (InvokeRequired)
             {
                 // BeginInvoke does not block, so the worker keeps running while the message waits
                 // in the UI message queue.
-                this.BeginInvoke(new UpdateMessage(NiosFwUpdateForm_OnProcessUpdate), TextMessage);
+                this.BeginInvoke(new UpdateMessage(BasicUpdateForm_OnProcessUpdate), TextMessage);
                 return;
             }
             DateTime Actual = DateTime.Now;
             string Message = Actual.ToLongTimeString() + "  " + TextMessage;
-        }//NiosFwUpdateForm_OnProcessUpdate
+        }//BasicUpdateForm_OnProcessUpdate
 
         /// <summary>
         /// Shown event on this form
@@ -117,7 +117,7 @@ namespace RemoteUpdateLibrary
             }
             // Unlike a finish, an error never sets DialogResult, so even an automatic run stays
             // open until the user presses Close.
-            this.NiosFwUpdateForm_OnProcessUpdate(TextMessage);
+            this.BasicUpdateForm_OnProcessUpdate(TextMessage);
             btnClose.Enabled = true;
         }//NiosUpdate_OnProcessError
 

@@ -69,8 +69,7 @@ public class RemoteUpdater
         
         var host = System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName());
 
-        string UpdateIp = "";
-        UpdateIp = GetNetworkUpdateAddress(DevIpAddress);
+        string UpdateIp = GetNetworkUpdateAddress(DevIpAddress);
         if (UpdateIp.Length == 0) {
             SendUpdateText(logLevel.normal, "device IP not in local network \n");
             return false;
