@@ -506,18 +506,7 @@ namespace RemoteUpdateLibrary
             byte[] ReplyData = SendTCPPacketWithReply(NiosCommandCodes.PCK_ID_READ_FLASH, StructureToByteArray(read));
             if (ReplyData.Length > 0)
             {
-                UpdatePacketHeader Header = new UpdatePacketHeader();
-                object rHeader = Header;
-                ByteArrayToStructure(ReplyData, ref rHeader);
-                Header = (UpdatePacketHeader)rHeader;
-                UInt16 len = Header.ReportLength;
-                int HeaderLen = Marshal.SizeOf(Header);
-                // The copy is limited to both the length stated in the header and the bytes
-                // actually present after the header.
-                int count = Math.Min(len, Math.Max(0, ReplyData.Length - HeaderLen));
-                byte[] Data = new byte[count];
-                Array.Copy(ReplyData, HeaderLen, Data, 0, count);
-                return Data;
+                return ParseReturnedData(ReplyData);
             }
             return ReplyData;
         }
@@ -625,6 +614,8 @@ namespace RemoteUpdateLibrary
             Header = (UpdatePacketHeader)rHeader;
             UInt16 len = Header.ReportLength;
             int HeaderLen = Marshal.SizeOf(Header);
+            // The copy is limited to both the length stated in the header and the bytes actually
+            // present after the header.
             int count = Math.Min(len, Math.Max(0, TCPData.Length - HeaderLen));
             byte[] Data = new byte[count];
             Array.Copy(TCPData, HeaderLen, Data, 0, count);
