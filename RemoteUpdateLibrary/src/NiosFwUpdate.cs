@@ -624,13 +624,7 @@ namespace RemoteUpdateLibrary
 
         public static byte[] StructureToByteArray(object obj)
         {
-            int length = Marshal.SizeOf(obj);
-            byte[] array = new byte[length];
-            IntPtr pointer = Marshal.AllocHGlobal(length);
-            Marshal.StructureToPtr(obj, pointer, true);
-            Marshal.Copy(pointer, array, 0, length);
-            Marshal.FreeHGlobal(pointer);
-            return array;
+            return StructureHelper.StructureToByteArray(obj);
         }
 
         /// <summary>

@@ -3,8 +3,7 @@ using System.Runtime.InteropServices;
 namespace RemoteUpdateLibrary
 {
     /// <summary>
-    /// Stateless marshaling helpers; NiosFwUpdate has an identical copy of StructureToByteArray,
-    /// and its ByteArrayToStructure hands on to this one.
+    /// Stateless marshaling helpers; NiosFwUpdate's methods of the same names hand on to these.
     /// </summary>
     public class StructureHelper
     {
